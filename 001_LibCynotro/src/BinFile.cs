@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace LibCynotro
+{
+    public class BinFile
+    {
+        private string Type { get; set; }
+        private string Path { get; set; }
+
+        public FirmwareInfo Info { get; private set; }
+        public List<byte[]> BinArray { get; private set; }
+
+        /// <summary>
+        /// Does file I/O during construction, so a missing or unreadable file throws from here. A
+        /// non-.bin path leaves BinArray empty and Info at its defaults.
+        /// </summary>
+        public BinFile(string type, string path)
+        {
+            this.Type = type;
+            this.Path = path;
+            this.Info = new FirmwareInfo(1);
+            this.BinArray = new List<byte[]>();
+            this.initBinData();
+        }
+
+        private void initBinData()
+        {
+            var suffix = ".bin";
+            // Only an all-lowercase ".bin" or all-uppercase ".BIN" passes; a mixed-case extension
+            // such as ".Bin" is rejected.
+            if (this.Path.EndsWith(suffix) || this.Path.EndsWith(suffix.ToUpper()))
+            {
+                var binArray = this.getBinData();
+                if (binArray != null)
+                {
+                    int length = binArray.Length;
+                    if (length > 0)
+                    {
+                        // The image is cut into 48-byte packets and only the last one may be
+                        // shorter. For example, 100 bytes gives 3 packets of 48, 48 and 4.
+                        int disbocnt = 48;
+                        int packagenum = length / disbocnt;
+                        int remainder = length % disbocnt;
+                        if(remainder > 0)
+                        {
+                            packagenum++;
+                        }
+                        System.Console.WriteLine(string.Format("数据总共有{0}包", packagenum));
+                        for (int i = 0; i < packagenum; i++)
+                        {
+                            byte[] data = null;
+                            // The short tail packet only exists when the length is not a multiple
+                            // of 48. Otherwise every packet, including the last, is full size.
+                            if (i == packagenum - 1 && remainder > 0)
+                            {
+                                data = new byte[remainder];
+                                Array.Copy(binArray, i * disbocnt, data, 0, remainder);
+                            } else
+                            {
+                                data = new byte[disbocnt];
+                                Array.Copy(binArray, i * disbocnt, data, 0, disbocnt);
+                            }
+                            this.BinArray.Add(data);
+                        }
+                        System.Console.WriteLine(string.Format("数据总共有{0}包", this.BinArray.Count));
+                    }
+                }
+            }
+            else
+            {
+                System.Console.WriteLine("文件格式有误");
+            }
+        }
+
+        private byte[] getBinData()
+        {
+            using (FileStream fileStream = new FileStream(this.Path, FileMode.Open, FileAccess.Read))
+            {
+                using (BinaryReader binaryReader = new BinaryReader(fileStream))
+                {
+                    int num = (int)fileStream.Length;
+                    byte[] binData = binaryReader.ReadBytes(num);
+                    
+                    // Header offsets depend on the image type. "led" images keep the same fields
+                    // 0x10000 bytes further in.
+                    int dataPosition = 0xFE00;
+                    int timePosition1 = 0xFE0C;
+                    int timePosition2 = 0xFE1C;
+                    if (Type == "led")
+                    {
+                        timePosition1 = 0x1FE00;
+                        dataPosition = 0x1FE0C;
+                        timePosition2 = 0x1FE1C;
+                    }
+
+                    // Without this block Info.Time stays default(DateTime).
+                    if (binData.Length > dataPosition && binData.Length > timePosition1)
+                    {
+                        //编译时间
+                        var timeByte1 = new byte[11];
+                        Array.Copy(binData, dataPosition, timeByte1, 0, 11);
+                        for (int i = 0; i < timeByte1.Length; i++)
+                        {
+                            // Header bytes are stored bitwise inverted. Applying NOT restores the
+                            // text.
+                            timeByte1[i] = (byte)~timeByte1[i];
+                        }
+                        var timeByte2 = new byte[8];
+                        Array.Copy(binData, timePosition1, timeByte2, 0, 8);
+                        for (int i = 0; i < timeByte2.Length; i++)
+                        {
+                            timeByte2[i] = (byte)~timeByte2[i];
+                        }
+                        string _1 = Encoding.Default.GetString(timeByte1);
+                        string _2 = Encoding.Default.GetString(timeByte2);
+
+                        if (!string.IsNullOrEmpty(_1) && !string.IsNullOrEmpty(_2))
+                        {
+                            // Parsed with the current culture, and it throws if the joined text is
+                            // not a valid date and time.
+                            Info.Time = DateTime.Parse(_1 + " " + _2);
+                        }
+                    }
+
+                    if (binData.Length > timePosition2)
+                    {
+                        // The 40-byte chip block is inverted text holding comma-separated fields.
+                        var chipByte = new byte[40];
+                        Array.Copy(binData, timePosition2, chipByte, 0, 40);
+                        for (int i = 0; i < chipByte.Length; i++)
+                        {
+                            chipByte[i] = (byte)~chipByte[i];
+                        }
+                        string _1 = Encoding.Default.GetString(chipByte);
+                        if (!string.IsNullOrEmpty(_1))
+                        {
+                            var arr = _1.Split(new char[] { ',' });
+                            // Fewer than six fields leaves every chip field null. Any fields after
+                            // the sixth are ignored.
+                            if (arr.Length >= 6)
+                            {
+                                Info.ChipCode = arr[0];
+                                Info.BootCode = arr[1];
+                                Info.ChipType = arr[2];
+                                Info.Company = arr[3];
+                                Info.Product = arr[4];
+                                Info.Version = arr[5];
+                            }
+                        }
+                    }
+
+                    System.Console.WriteLine(string.Format("数据总长度：{0}", binData.Length));
+                    return binData;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Filled from the firmware header. Fields not found in the image stay null.
+    /// </summary>
+    public class FirmwareInfo
+    {
+        public int type { get; set; }
+        public string ChipCode { get; set; }
+        public string BootCode { get; set; }
+        public string ChipType { get; set; }
+        public string Company { get; set; }
+        public string Product { get; set; }
+        public string Version { get; set; }
+        public string OEMVersion { get; set; }
+
+        public DateTime Time { get; set; }
+
+        public FirmwareInfo(int type)
+        {
+            this.type = type;
+        }
+    }
+}
