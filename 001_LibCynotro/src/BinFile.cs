@@ -91,8 +91,8 @@ namespace LibCynotro
                     int timePosition2 = 0xFE1C;
                     if (Type == "led")
                     {
-                        timePosition1 = 0x1FE00;
-                        dataPosition = 0x1FE0C;
+                        dataPosition = 0x1FE00;
+                        timePosition1 = 0x1FE0C;
                         timePosition2 = 0x1FE1C;
                     }
 

@@ -236,7 +236,7 @@ namespace LibCynotro
                             if(stream != null)
                             {
                                 //获取报表描述
-                                HidReportDescriptor plan = hidDevice.GetReportDescriptor();
+                                ReportDescriptor plan = hidDevice.GetReportDescriptor();
                                 //创建接收器
                                 var receiver = plan.CreateHidDeviceInputReceiver();
                                 receiver.Received += Hid_Received;
