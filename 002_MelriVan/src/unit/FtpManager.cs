@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -11,7 +12,7 @@ public class FtpManager
 {
     #region Property
 
-    private static string mainUrl = "ftp://updates.example:21/app/release";
+    private static string mainUrl = ConfigurationManager.AppSettings["UpdateUrl"] ?? "ftp://updates.example:21/app/release";
 
     private static string username = "ftpuser@updates.example";
 

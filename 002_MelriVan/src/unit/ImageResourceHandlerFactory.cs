@@ -2,8 +2,6 @@ using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using CefSharp;
-using CefSharp.Structs;
-using CefSharp.Handler;
 
 namespace MelriVan.unit
 {
