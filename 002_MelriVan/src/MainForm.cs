@@ -46,6 +46,9 @@ namespace MelriVan
 
         private Profile CurrentProfile => this.profiles[this.currentIndex];
 
+        // The page sends whole lists, so they replace the ones the constructors fill
+        private static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace };
+
         private static string ProfilePath => Path.Combine(DirectoryManager.ProjectPath, "profiles.dat");
 
         #endregion
@@ -192,7 +195,7 @@ namespace MelriVan
         public void SavePortData(int proIndex, bool isSafety, string data)
         {
             Profile profile = this.profiles[proIndex];
-            profile.Ports = JsonConvert.DeserializeObject<List<PhPort>>(data);
+            profile.Ports = JsonConvert.DeserializeObject<List<PhPort>>(data, jsonSettings);
             profile.IsSafety = isSafety;
             profile.IsChanged = false;
             this.SaveProfiles();
@@ -200,7 +203,7 @@ namespace MelriVan
 
         public void SaveLedData(int proIndex, string data)
         {
-            this.profiles[proIndex].Led = JsonConvert.DeserializeObject<PhLed>(data);
+            this.profiles[proIndex].Led = JsonConvert.DeserializeObject<PhLed>(data, jsonSettings);
             this.SaveProfiles();
         }
 
@@ -225,18 +228,18 @@ namespace MelriVan
 
         public void SendPortData(string data)
         {
-            this.SendPorts(JsonConvert.DeserializeObject<List<PhPort>>(data));
+            this.SendPorts(JsonConvert.DeserializeObject<List<PhPort>>(data, jsonSettings));
         }
 
         public void SendLedData(string data)
         {
-            this.SendLed(JsonConvert.DeserializeObject<PhLed>(data));
+            this.SendLed(JsonConvert.DeserializeObject<PhLed>(data, jsonSettings));
         }
 
         public void PortConfigChanged(bool isSafety, string data)
         {
             this.CurrentProfile.IsChanged = true;
-            List<PhPort> ports = JsonConvert.DeserializeObject<List<PhPort>>(data);
+            List<PhPort> ports = JsonConvert.DeserializeObject<List<PhPort>>(data, jsonSettings);
             this.SendPorts(ports);
             this.previewPorts = isSafety ? ports : new List<PhPort>();
             foreach (PhPort port in this.previewPorts)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using CefSharp;
 using HidDevices;
 using MelriVan;
@@ -46,6 +47,16 @@ namespace Cynotro.Tests
         }
 
         public string Output => output.ToString().Substring(this.mark);
+
+        /// <summary>
+        /// The arguments of the last call of a page function, as the JSON text it was given.
+        /// </summary>
+        public string LastScript(string function)
+        {
+            string start = "script: " + function + "(";
+            string line = this.Output.Split('\n').Last(l => l.StartsWith(start)).TrimEnd('\r');
+            return line.Substring(start.Length, line.Length - start.Length - 1);
+        }
 
         public void Dispose()
         {
