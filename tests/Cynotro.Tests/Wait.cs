@@ -9,13 +9,14 @@ namespace Cynotro.Tests
     static class Wait
     {
         /// <summary>
-        /// Waits for a condition, pumping Windows Forms messages while it waits.
+        /// Waits for a condition (or, with allowTimeout, for the time to pass), pumping Windows Forms messages while it waits.
         /// </summary>
-        public static void Until(Func<bool> condition, int milliseconds = 5000)
+        public static void Until(Func<bool> condition, int milliseconds = 5000, bool allowTimeout = false)
         {
             var end = DateTime.Now.AddMilliseconds(milliseconds);
             while (!condition())
             {
+                if (allowTimeout && DateTime.Now >= end) return;
                 Assert.True(DateTime.Now < end, "timed out");
                 System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(20);
