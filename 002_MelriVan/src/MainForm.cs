@@ -442,14 +442,42 @@ namespace MelriVan
 
         public void CheckSoftwareUpdate()
         {
+            FtpManager.ReadSoftwareVersion(Application.ProductName, info =>
+            {
+                this.softwareInfo = info;
+                this.Script("onSoftware", info, Application.ProductVersion);
+            });
         }
 
         public void DownloadUpgradeFile()
         {
+            if (this.softwareInfo?.State != "info") return;
+
+            _ = FtpManager.DownloadSoftware(this.softwareInfo.FileName, dl => this.Script("onDownload", dl));
         }
 
+        /// <summary>
+        /// Asks to upgrade a device whose firmware differs from the server's; Yes downloads the
+        /// image and flashes it once the download is whole.
+        /// </summary>
         private void CheckFirmware(string type, FirmwareInfo info, Action<BinFile> upgrade)
         {
+            Task.Run(() => FtpManager.ReadFirmwareVersion(info.Product, ftp => this.OnUiThread(() =>
+            {
+                if (ftp.State != "info" || ftp.Version == info.Version) return;
+
+                string question = $"{info.Product} firmware {ftp.Version} is available (the device has {info.Version}). Upgrade now?";
+                if (MessageBox.Show(this, question, this.Text, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+
+                _ = FtpManager.DownloadFirmware(ftp.FileName, dl =>
+                {
+                    this.Script("onDownload", dl);
+                    if (dl.State == "progress" && dl.Progress >= 100)
+                    {
+                        this.OnUiThread(() => upgrade(new BinFile(type, dl.Path)));
+                    }
+                });
+            })));
         }
 
         #endregion

@@ -97,7 +97,7 @@ namespace CefSharp
     {
         public class ChromiumWebBrowser : Control
         {
-            readonly TextBox page = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, ScrollBars = ScrollBars.Both };
+            readonly RichTextBox page = new RichTextBox { ReadOnly = true, Dock = DockStyle.Fill };
 
             public string Address { get; }
             public JavascriptObjectRepository JavascriptObjectRepository { get; } = new JavascriptObjectRepository();
@@ -141,7 +141,7 @@ namespace CefSharp
                             bytes = memory.ToArray();
                         }
                         Console.WriteLine($"loaded {this.Address} {handler.MimeType} {bytes.Length}");
-                        this.page.Text = Encoding.UTF8.GetString(bytes).Replace("\r\n", "\n").Replace("\n", "\r\n");
+                        this.page.Text = Encoding.UTF8.GetString(bytes);
                         this.FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(this.Address));
                         return;
                     }
