@@ -36,7 +36,6 @@ namespace MelriVan
 
         private Computer computer;
         private Timer sensorTimer;
-        private List<PhGpu> gpus = new List<PhGpu>();
         private string currentGpu;
 
         // Ports sent as a safety preview; each is restored when its timer ends
@@ -390,7 +389,6 @@ namespace MelriVan
                     gpus.Add(new PhGpu { Name = hardware.Name, Temperature = temperatures[0], HotTemperature = temperatures.Max() });
                 }
             }
-            this.gpus = gpus;
 
             PhGpu gpu = gpus.FirstOrDefault(g => g.Name == this.currentGpu) ?? gpus.FirstOrDefault();
             int gpuTemperature = gpu?.Temperature ?? 0;
