@@ -467,12 +467,13 @@ namespace MelriVan
                 string question = $"{info.Product} firmware {ftp.Version} is available (the device has {info.Version}). Upgrade now?";
                 if (MessageBox.Show(this, question, this.Text, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
 
-                _ = FtpManager.DownloadFirmware(ftp.FileName, dl =>
+                DlInfo last = null;
+                FtpManager.DownloadFirmware(ftp.FileName, dl => this.Script("onDownload", last = dl)).ContinueWith(download =>
                 {
-                    this.Script("onDownload", dl);
-                    if (dl.State == "progress" && dl.Progress >= 100)
+                    // The file is closed once the download task has completed
+                    if (last?.State == "progress" && last.Progress >= 100)
                     {
-                        this.OnUiThread(() => upgrade(new BinFile(type, dl.Path)));
+                        this.OnUiThread(() => upgrade(new BinFile(type, last.Path)));
                     }
                 });
             })));

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
-using HidDevices;
-using LibCynotro;
+using System.Windows.Forms;
 using MelriVan.unit;
 using Xunit;
 
@@ -33,22 +32,21 @@ namespace Cynotro.Tests
         }
 
         [Fact]
-        public void FirmwareFromTheServerIsFlashedWhole()
+        public void NewerFirmwareIsFlashedWholeOnceTheUserSaysYes()
         {
-            using (var window = new Window())
-            using (var server = new FtpServer(new object[0], new[] { Entry("FanHub", "fanhub.bin", "1.0.0", 0) }))
+            using (var server = new FtpServer(new object[0], new[] { Entry("FanHub", "fanhub.bin", "1.0.1", 0) }))
+            using (var yes = new Timer { Interval = 100, Enabled = true })
             {
                 string image = BinFileTests.WriteImage("port", 0xFE60, "CH32F103,B1.0,F103,Cynotro,FanHub,1.0.1,");
                 File.Copy(image, Path.Combine(server.Release, "firmware", "fanhub.bin"));
-                DlInfo done = null;
-                _ = FtpManager.DownloadFirmware("fanhub.bin", dl => done = dl.Progress >= 100 ? dl : null);
-                Wait.Until(() => done != null);
+                yes.Tick += (s, e) => Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<Button>())
+                    .FirstOrDefault(b => b.Text == "Yes")?.PerformClick();
 
-                var master = new PortMaster(msg => { });
-                master.Upgrade(new BinFile("port", done.Path));
-                Wait.Until(() => window.Devices.FanHub.ImageComplete, 20000);
-                master.Close();
-                Assert.Equal(File.ReadAllBytes(image), window.Devices.FanHub.Image);
+                using (var window = new Window())
+                {
+                    Wait.Until(() => window.Devices.FanHub.ImageComplete, 20000);
+                    Assert.Equal(File.ReadAllBytes(image), window.Devices.FanHub.Image);
+                }
             }
         }
 
@@ -65,7 +63,8 @@ namespace Cynotro.Tests
 
                 window.Bridge.DownloadUpgradeFile();
                 Wait.Until(() => window.Output.Contains("\"Progress\":100.0"));
-                Assert.Equal(5000, new FileInfo(Path.Combine(DirectoryManager.SoftwarePath, "setup.exe")).Length);
+                // The file is whole once the server ends the transfer, a moment after the last byte
+                Wait.Until(() => new FileInfo(Path.Combine(DirectoryManager.SoftwarePath, "setup.exe")).Length == 5000);
             }
         }
     }
