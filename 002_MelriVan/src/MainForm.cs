@@ -288,12 +288,16 @@ namespace MelriVan
             this.ledMaster.SetLedBtightness(led.brightness);
         }
 
-        private void SendDevice()
+        /// <summary>
+        /// Tells the page which devices are connected. DeviceOut comes before its master closes, while
+        /// IsConnected may still be true, so its handler names the device that went.
+        /// </summary>
+        private void SendDevice(bool fanOut = false, bool ledOut = false)
         {
             this.Script("onDevice", new
             {
-                fan = this.portMaster?.IsConnected ?? false,
-                led = this.ledMaster?.IsConnected ?? false,
+                fan = !fanOut && (this.portMaster?.IsConnected ?? false),
+                led = !ledOut && (this.ledMaster?.IsConnected ?? false),
                 fanInfo = this.portMaster?.Info,
                 ledInfo = this.ledMaster?.Info,
                 sn = this.portMaster?.SN
@@ -313,7 +317,7 @@ namespace MelriVan
                     break;
                 case PortCmdType.DeviceOut:
                     this.portFirmwareChecked = false;
-                    this.SendDevice();
+                    this.SendDevice(fanOut: true);
                     break;
                 case PortCmdType.Handshake:
                 case PortCmdType.PortsChanged:
@@ -347,7 +351,7 @@ namespace MelriVan
                     break;
                 case LedCmdType.DeviceOut:
                     this.ledFirmwareChecked = false;
-                    this.SendDevice();
+                    this.SendDevice(ledOut: true);
                     break;
                 case LedCmdType.ProductInfo:
                     this.SendDevice();

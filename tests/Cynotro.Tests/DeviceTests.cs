@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using HidDevices;
 using LibCynotro;
 using MelriVan.unit;
 using Newtonsoft.Json;
@@ -81,6 +84,26 @@ namespace Cynotro.Tests
             this.window.Bridge.PortConfigChanged(true, preview);
             Assert.All(hub.Curves, c => Assert.Equal(2, c.Mode));
             Wait.Until(() => hub.Curves.All(c => c.Mode == 0), 6000);
+        }
+
+        [Fact]
+        public void UnplugIsShownAtOnceAndPlugSendsTheSavedPortsAgain()
+        {
+            var hub = this.window.Devices.FanHub;
+            this.window.Bridge.PortConfigChanged(false, Json(Enumerable.Range(0, 3).Select(i => new PhPort(i) { Mode = 2 }).ToList()));
+
+            void replug(StandInDevice device, string name)
+            {
+                // Unplugged off the UI thread while the window pumps without pause, as under Application.Run
+                new Thread(device.Unplug).Start();
+                for (var end = DateTime.Now.AddMilliseconds(500); DateTime.Now < end;) Application.DoEvents();
+                Assert.Contains($"\"{name}\":false", this.window.LastScript("onDevice"));
+                device.Plug();
+                Wait.Until(() => this.window.LastScript("onDevice").Contains($"\"{name}\":true"));
+            }
+            replug(hub, "fan");
+            Wait.Until(() => hub.Curves.All(c => c.Mode == 0));
+            replug(this.window.Devices.LedController, "led");
         }
 
         [Fact]
