@@ -114,8 +114,9 @@ namespace LibCynotro
                         {
                             timeByte2[i] = (byte)~timeByte2[i];
                         }
-                        string _1 = Encoding.Default.GetString(timeByte1);
-                        string _2 = Encoding.Default.GetString(timeByte2);
+                        // Erased header bytes invert to NULs, which count as empty text.
+                        string _1 = Encoding.Default.GetString(timeByte1).Trim('\0');
+                        string _2 = Encoding.Default.GetString(timeByte2).Trim('\0');
 
                         if (!string.IsNullOrEmpty(_1) && !string.IsNullOrEmpty(_2))
                         {

@@ -77,9 +77,11 @@ namespace LibCynotro
         /// <summary>
         /// 关闭控制器
         /// </summary>
-        public void Close()
+        /// <param name="reconnect">Keep watching the device list, so that the controller is opened again when it comes back</param>
+        public void Close(bool reconnect = false)
         {
             IsConnected = false;
+            if (!reconnect) DeviceList.Local.Changed -= Devices_Changed;
 
             //关闭定时器
             if (timer != null)
@@ -126,6 +128,7 @@ namespace LibCynotro
             if(!this.IsConnected)
             {
                 DeviceList deviceList = sender as DeviceList;
+                this.hidDevice = null;
 
                 Int32 sendVid = HidDeviceIds[0, 0];
                 Int32 sendPid = HidDeviceIds[0, 1];
@@ -200,6 +203,8 @@ namespace LibCynotro
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.ToString());
+                        // A stream opened without a started receiver is closed, not left behind
+                        if (!this.IsConnected) { stream?.Close(); stream = null; }
                     }
                 }
             }
@@ -215,7 +220,7 @@ namespace LibCynotro
             action?.Invoke(new LedMessage(LedCmdType.DeviceOut));
             // DeviceOut is raised before Close, so the callback still sees IsConnected as true.
             // Close then clears it, which lets the next plug-in reconnect.
-            Close();
+            Close(reconnect: true);
         }
 
         /// <summary>
@@ -345,6 +350,7 @@ namespace LibCynotro
             // Sends the heartbeat every 1000 ms on a thread-pool thread. Close stops and disposes
             // the timer.
             timer.Interval = 1000;
+            timer.Elapsed -= Timer_Elapsed;
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
         }
@@ -537,9 +543,8 @@ namespace LibCynotro
 
             foreach (var item in led.leds)
             {
-                // Only text widgets (menu 4) send text. The 50-character limit counts characters,
-                // not encoded bytes.
-                if (item.widgetMenu == 4 && item.text.Length <= 50)
+                // Only text widgets (menu 4) send text. The 50-byte limit counts encoded bytes.
+                if (item.widgetMenu == 4 && Encoding.Default.GetByteCount(item.text) <= 50)
                 {
                     byte[] textBytes = Encoding.Default.GetBytes(item.text);
 
@@ -547,7 +552,7 @@ namespace LibCynotro
                     byte[] dataBytes = Enumerable.Repeat((byte)0xff, 50).ToArray();
                     textBytes.CopyTo(dataBytes, 0);
 
-                    SetLedTextData(item.index, dataBytes, item.text.Length);
+                    SetLedTextData(item.index, dataBytes, textBytes.Length);
 
                     await Task.Delay(100);
                 }
@@ -565,7 +570,7 @@ namespace LibCynotro
                 dataBytes[2] = 0x00;
                 dataBytes[3] = 0x00;
                 dataBytes[4] = 0x00;
-                // The declared length is the index byte plus the character count. The whole
+                // The declared length is the index byte plus the text's byte count. The whole
                 // 50-byte padded block is still copied from byte 7.
                 dataBytes[5] = (byte)(length + 1);
                 dataBytes[6] = (byte)index;

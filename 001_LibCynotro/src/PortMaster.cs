@@ -110,9 +110,11 @@ namespace LibCynotro
             Close();
         }
 
-        public void Close()
+        /// <param name="reconnect">Keep watching the device list, so that the hub is opened again when it comes back</param>
+        public void Close(bool reconnect = false)
         {
             IsConnected = false;
+            if (!reconnect) DeviceList.Local.Changed -= Devices_Changed;
 
             if (this.timer != null)
             {
@@ -165,6 +167,7 @@ namespace LibCynotro
             if (!this.IsConnected)
             {
                 DeviceList local = sender as DeviceList;
+                this.hidDevice = null;
 
                 //先查找正常应用程序
                 for (int i = 0; i < HidDeviceIds.GetLength(0); i++)
@@ -267,6 +270,8 @@ namespace LibCynotro
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.ToString());
+                        // A stream opened without a started receiver is closed, not left behind
+                        if (!this.IsConnected) { stream?.Close(); stream = null; }
                     }
 
                 }
@@ -286,7 +291,7 @@ namespace LibCynotro
         {
             // DeviceOut is raised before Close, so handlers still see the old Path and IDs.
             action?.Invoke(new PortMessage(PortCmdType.DeviceOut));
-            Close();
+            Close(reconnect: true);
         }
 
         /// <summary>
@@ -445,8 +450,9 @@ namespace LibCynotro
             {
                 timer = new System.Timers.Timer();
             }
-            // Every call adds another Elapsed handler to the same timer.
+            // The timer keeps one Elapsed handler however often this is called.
             timer.Interval = 1000;//1千毫秒=1秒
+            timer.Elapsed -= Timer_Elapsed;
             timer.Elapsed += Timer_Elapsed;
             timer.Start();
         }
@@ -597,7 +603,8 @@ namespace LibCynotro
                 this.LampBrightness = data[5 + totalLength];
                 this.LampSpeed = data[5 + totalLength - 1];
 
-                // Entries are appended; this method never clears LampEffic.
+                // Each reply replaces the effect list.
+                this.LampEffic.Clear();
                 for (int i = 0; i < totalLength - 4; i++)
                 {
                     this.LampEffic.Add((int)data[i + 6]);
@@ -618,7 +625,7 @@ namespace LibCynotro
                 byte[] buffer = new byte[MaxOutputReportLength];
                 buffer[0] = (byte)0x01;
 
-                if (hidDevice.ProductID == 0x7377)
+                if (hidDevice?.ProductID == 0x7377)
                 {
                     buffer[1] = (byte)0xAD;//特殊包
 
@@ -785,7 +792,7 @@ namespace LibCynotro
             data[1] = (byte)mode;
             pdata.CopyTo(data, 2);
 
-            if (hidDevice.ProductID == 0x7377)
+            if (hidDevice?.ProductID == 0x7377)
             {
                 WriteDataBuffer(0x80, 12, data);
             }
@@ -852,7 +859,7 @@ namespace LibCynotro
                 data[9 + i * 4] = 0;
             }
 
-            if (hidDevice.ProductID == 0x7377)
+            if (hidDevice?.ProductID == 0x7377)
             {
                 WriteDataBuffer(0x75, length, data);
             }
@@ -880,7 +887,7 @@ namespace LibCynotro
             bootPage = 0;
 
             byte[] data = new byte[0];
-            if (hidDevice.ProductID == 0x7377)
+            if (hidDevice?.ProductID == 0x7377)
             {
                 //开启Boot写入 0x0B
                 WriteDataBuffer((int)0x0B, 0, data);

@@ -51,7 +51,7 @@ namespace HidDevices
                     break;
                 case 0x02:
                     int index = report[6];
-                    this.Texts[index] = Encoding.ASCII.GetString(report, 7, length - 1);
+                    this.Texts[index] = Encoding.Default.GetString(report, 7, length - 1);
                     this.Print($"text widget {index} \"{this.Texts[index]}\"");
                     break;
                 case 0x03:

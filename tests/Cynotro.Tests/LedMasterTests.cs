@@ -71,6 +71,29 @@ namespace Cynotro.Tests
         }
 
         [Fact]
+        public void TextLimitAndLengthCountEncodedBytes()
+        {
+            var data = new PhLed { layoutIndex = 1 };
+            data.leds.Add(new PhLedItem(4) { index = 1, text = "温度" });
+            data.leds.Add(new PhLedItem(4) { index = 2, text = new string('温', 30) });
+            this.master.SetLedData(data);
+
+            Wait.Until(() => this.led.Widgets[2] != null);
+            Assert.Equal("温度", this.led.Texts[1]);
+            Assert.Null(this.led.Texts[2]);
+        }
+
+        [Fact]
+        public void ClosedMasterLeavesThePluggedControllerAlone()
+        {
+            this.master.Close();
+            Wait.Until(() => this.Has(LedCmdType.DeviceOut));
+
+            this.led.Plug();
+            Assert.False(this.master.IsConnected);
+        }
+
+        [Fact]
         public void UpgradeSendsEveryPage()
         {
             byte[] image = Enumerable.Range(0, 500).Select(i => (byte)(i * 3)).ToArray();

@@ -94,6 +94,10 @@ namespace Cynotro.Tests
         {
             this.hub.Unplug();
             Wait.Until(() => this.Has(PortCmdType.DeviceOut) && !this.master.IsConnected);
+            // Commands while no hub is held are dropped
+            this.master.GetFirmwareInfo();
+            this.master.SetPortData(0, 0, 0, null);
+            this.master.SetLightInfo(0, new Light { Colors = new List<Color>() }, false);
 
             this.hub.Plug();
             Wait.Until(() => this.master.IsConnected);
@@ -107,6 +111,18 @@ namespace Cynotro.Tests
             this.master.SetHandshakeData(150, -1);
             this.master.GetPortsInfo(0);
             Assert.Equal((30, 40), (this.hub.Cpu, this.hub.Gpu));
+        }
+
+        [Fact]
+        public void LightModeReplyReplacesTheEffects()
+        {
+            byte[] reply = { 3, 5, 0, 0, 2, 80 };
+            this.hub.Reply(0xBE, 0, reply);
+            this.hub.Reply(0xBE, 0, reply);
+
+            Wait.Until(() => this.messages.Count(m => m.Type == PortCmdType.LightMode) == 2);
+            Assert.Equal(new[] { 3, 5 }, this.master.LampEffic);
+            Assert.Equal((2, 80), (this.master.LampSpeed, this.master.LampBrightness));
         }
 
         [Fact]
