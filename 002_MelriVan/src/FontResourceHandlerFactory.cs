@@ -28,7 +28,7 @@ namespace MelriVan
             {
                 try
                 {
-                    Stream = new FileStream(fileName, FileMode.Open);
+                    Stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                     MimeType = "font/ttf";
                 }
                 catch (Exception)

@@ -35,7 +35,8 @@ namespace MelriVan
             {
                 if (stream == null)
                 {
-                    throw new Exception($"资源 {resourceName} 未找到！");
+                    Debug.WriteLine($"资源 {resourceName} 未找到！");
+                    return null;
                 }
 
                 // 读取并返回内容
@@ -57,7 +58,7 @@ namespace MelriVan
                 {
                     try
                     {
-                        Stream = new FileStream(fileName, FileMode.Open);
+                        Stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                         MimeType = "font/ttf";
                     }
                     catch (Exception)

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
@@ -7,8 +8,8 @@ using Newtonsoft.Json;
 namespace Cynotro.Tests
 {
     /// <summary>
-    /// ftpserver.py (Debian's pyftpdlib) on 127.0.0.1:2121, serving app/release from a folder of
-    /// the test's own, until disposed.
+    /// ftpserver.py (Debian's pyftpdlib) on 127.0.0.1:2121 with the account of the tests' settings,
+    /// serving app/release from a folder of the test's own, until disposed.
     /// </summary>
     sealed class FtpServer : IDisposable
     {
@@ -26,7 +27,7 @@ namespace Cynotro.Tests
             File.WriteAllText(Path.Combine(this.Release, "firmware.json"), JsonConvert.SerializeObject(firmware));
 
             string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ftpserver.py");
-            this.process = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"\"{script}\" \"{root}\" 2121")
+            this.process = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"\"{script}\" \"{root}\" 2121 {ConfigurationManager.AppSettings["UpdateUser"]} {ConfigurationManager.AppSettings["UpdatePassword"]}")
             {
                 UseShellExecute = false,
                 RedirectStandardError = true

@@ -43,13 +43,23 @@ namespace Cynotro.Tests
         }
 
         [Fact]
-        public void ScriptsAndStylesGetTheirMimeTypesAndMissingFontsAreCancelled()
+        public void ScriptsStylesAndFontsGetTheirMimeTypesAndMissingFilesAreCancelled()
         {
             var (scriptResult, script) = Load(new HtmlResourceSchemeHandler(), "localhtml://app/app.js");
             var (styleResult, style) = Load(new HtmlResourceSchemeHandler(), "localhtml://app/app.css");
             Assert.Equal((CefReturnValue.Continue, "application/x-javascript"), (scriptResult, script.MimeType));
             Assert.Equal((CefReturnValue.Continue, "text/css"), (styleResult, style.MimeType));
             Assert.Equal(CefReturnValue.Cancel, Load(new HtmlResourceSchemeHandler(), "localhtml://app/missing.ttf").Item1);
+            Assert.Equal(CefReturnValue.Cancel, Load(new HtmlResourceSchemeHandler(), "localhtml://app/missing.js").Item1);
+
+            // Two requests for one font at once
+            File.WriteAllBytes("start-test.ttf", new byte[] { 0, 1, 0, 0 });
+            var (_, first) = Load(new HtmlResourceSchemeHandler(), "localhtml://app/start-test.ttf");
+            var (secondResult, second) = Load(new HtmlResourceSchemeHandler(), "localhtml://app/start-test.ttf");
+            Assert.Equal((CefReturnValue.Continue, "font/ttf", 4L), (secondResult, second.MimeType, second.Stream?.Length));
+            first.Stream.Dispose();
+            second.Stream.Dispose();
+            File.Delete("start-test.ttf");
         }
 
         [Fact]

@@ -1,6 +1,6 @@
-# FTP server for the tests and for tries by hand: Debian's pyftpdlib on 127.0.0.1 with
-# FtpManager's user name and password, serving a folder that holds app/release.
-# Usage: /usr/bin/python3 ftpserver.py FOLDER [PORT]
+# FTP server for the tests and for tries by hand: Debian's pyftpdlib on 127.0.0.1 with the
+# account given, else the one in 002_MelriVan/App.config, serving a folder that holds app/release.
+# Usage: /usr/bin/python3 ftpserver.py FOLDER [PORT [USER PASSWORD]]
 import sys
 
 from pyftpdlib.authorizers import DummyAuthorizer
@@ -28,7 +28,8 @@ class SlowCloseHandler(DTPHandler):
 
 
 authorizer = DummyAuthorizer()
-authorizer.add_user("ftpuser@updates.example", "<FTP_PASSWORD>", sys.argv[1])
+user, password = sys.argv[3:5] if len(sys.argv) > 4 else ("ftpuser@updates.example", "<FTP_PASSWORD>")
+authorizer.add_user(user, password, sys.argv[1])
 BinaryHandler.authorizer = authorizer
 BinaryHandler.dtp_handler = SlowCloseHandler
 FTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 2121), BinaryHandler).serve_forever()

@@ -14,9 +14,9 @@ public class FtpManager
 
     private static string mainUrl = ConfigurationManager.AppSettings["UpdateUrl"] ?? "ftp://updates.example:21/app/release";
 
-    private static string username = "ftpuser@updates.example";
+    private static string username = ConfigurationManager.AppSettings["UpdateUser"];
 
-    private static string password = "<FTP_PASSWORD>";
+    private static string password = ConfigurationManager.AppSettings["UpdatePassword"];
 
     #endregion
 

@@ -80,6 +80,7 @@ public class PhPort
     }
     public void StopTimer()
     {
+        IsTimeTicking = false;
         if (timer != null)
         {
             timer?.Stop();
