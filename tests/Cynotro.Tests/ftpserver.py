@@ -1,5 +1,5 @@
 # FTP server for the tests and for tries by hand: Debian's pyftpdlib on 127.0.0.1 with the
-# account given, else the one in 002_MelriVan/App.config, serving a folder that holds app/release.
+# account given, else the one in MelriVan/App.config, serving a folder that holds app/release.
 # Usage: /usr/bin/python3 ftpserver.py FOLDER [PORT [USER PASSWORD]]
 import sys
 
