@@ -41,27 +41,27 @@ namespace LibCynotro
                     {
                         // The image is cut into 48-byte packets and only the last one may be
                         // shorter. For example, 100 bytes gives 3 packets of 48, 48 and 4.
-                        int disbocnt = 48;
-                        int packagenum = length / disbocnt;
-                        int remainder = length % disbocnt;
+                        int packetSize = 48;
+                        int packetCount = length / packetSize;
+                        int remainder = length % packetSize;
                         if(remainder > 0)
                         {
-                            packagenum++;
+                            packetCount++;
                         }
-                        System.Console.WriteLine(string.Format("数据总共有{0}包", packagenum));
-                        for (int i = 0; i < packagenum; i++)
+                        System.Console.WriteLine(string.Format("数据总共有{0}包", packetCount));
+                        for (int i = 0; i < packetCount; i++)
                         {
                             byte[] data = null;
                             // The short tail packet only exists when the length is not a multiple
                             // of 48. Otherwise every packet, including the last, is full size.
-                            if (i == packagenum - 1 && remainder > 0)
+                            if (i == packetCount - 1 && remainder > 0)
                             {
                                 data = new byte[remainder];
-                                Array.Copy(binArray, i * disbocnt, data, 0, remainder);
+                                Array.Copy(binArray, i * packetSize, data, 0, remainder);
                             } else
                             {
-                                data = new byte[disbocnt];
-                                Array.Copy(binArray, i * disbocnt, data, 0, disbocnt);
+                                data = new byte[packetSize];
+                                Array.Copy(binArray, i * packetSize, data, 0, packetSize);
                             }
                             this.BinArray.Add(data);
                         }
@@ -86,59 +86,59 @@ namespace LibCynotro
                     
                     // Header offsets depend on the image type. "led" images keep the same fields
                     // 0x10000 bytes further in.
-                    int dataPosition = 0xFE00;
-                    int timePosition1 = 0xFE0C;
-                    int timePosition2 = 0xFE1C;
+                    int datePosition = 0xFE00;
+                    int timePosition = 0xFE0C;
+                    int chipPosition = 0xFE1C;
                     if (Type == "led")
                     {
-                        dataPosition = 0x1FE00;
-                        timePosition1 = 0x1FE0C;
-                        timePosition2 = 0x1FE1C;
+                        datePosition = 0x1FE00;
+                        timePosition = 0x1FE0C;
+                        chipPosition = 0x1FE1C;
                     }
 
                     // Without this block Info.Time stays default(DateTime).
-                    if (binData.Length > dataPosition && binData.Length > timePosition1)
+                    if (binData.Length > datePosition && binData.Length > timePosition)
                     {
                         //编译时间
-                        var timeByte1 = new byte[11];
-                        Array.Copy(binData, dataPosition, timeByte1, 0, 11);
-                        for (int i = 0; i < timeByte1.Length; i++)
+                        var dateBytes = new byte[11];
+                        Array.Copy(binData, datePosition, dateBytes, 0, 11);
+                        for (int i = 0; i < dateBytes.Length; i++)
                         {
                             // Header bytes are stored bitwise inverted. Applying NOT restores the
                             // text.
-                            timeByte1[i] = (byte)~timeByte1[i];
+                            dateBytes[i] = (byte)~dateBytes[i];
                         }
-                        var timeByte2 = new byte[8];
-                        Array.Copy(binData, timePosition1, timeByte2, 0, 8);
-                        for (int i = 0; i < timeByte2.Length; i++)
+                        var timeBytes = new byte[8];
+                        Array.Copy(binData, timePosition, timeBytes, 0, 8);
+                        for (int i = 0; i < timeBytes.Length; i++)
                         {
-                            timeByte2[i] = (byte)~timeByte2[i];
+                            timeBytes[i] = (byte)~timeBytes[i];
                         }
                         // Erased header bytes invert to NULs, which count as empty text.
-                        string _1 = Encoding.Default.GetString(timeByte1).Trim('\0');
-                        string _2 = Encoding.Default.GetString(timeByte2).Trim('\0');
+                        string date = Encoding.Default.GetString(dateBytes).Trim('\0');
+                        string time = Encoding.Default.GetString(timeBytes).Trim('\0');
 
-                        if (!string.IsNullOrEmpty(_1) && !string.IsNullOrEmpty(_2))
+                        if (!string.IsNullOrEmpty(date) && !string.IsNullOrEmpty(time))
                         {
                             // Parsed with the current culture, and it throws if the joined text is
                             // not a valid date and time.
-                            Info.Time = DateTime.Parse(_1 + " " + _2);
+                            Info.Time = DateTime.Parse(date + " " + time);
                         }
                     }
 
-                    if (binData.Length > timePosition2)
+                    if (binData.Length > chipPosition)
                     {
                         // The 40-byte chip block is inverted text holding comma-separated fields.
                         var chipByte = new byte[40];
-                        Array.Copy(binData, timePosition2, chipByte, 0, 40);
+                        Array.Copy(binData, chipPosition, chipByte, 0, 40);
                         for (int i = 0; i < chipByte.Length; i++)
                         {
                             chipByte[i] = (byte)~chipByte[i];
                         }
-                        string _1 = Encoding.Default.GetString(chipByte);
-                        if (!string.IsNullOrEmpty(_1))
+                        string chipText = Encoding.Default.GetString(chipByte);
+                        if (!string.IsNullOrEmpty(chipText))
                         {
-                            var arr = _1.Split(new char[] { ',' });
+                            var arr = chipText.Split(new char[] { ',' });
                             // Fewer than six fields leaves every chip field null. Any fields after
                             // the sixth are ignored.
                             if (arr.Length >= 6)

@@ -107,13 +107,13 @@ namespace LibCynotro
         /// </summary>
         private void InitDevice()
         {
-            DeviceList devLis = DeviceList.Local;
+            DeviceList deviceList = DeviceList.Local;
 
             //添加插拔事件
-            devLis.Changed += Devices_Changed;
+            deviceList.Changed += Devices_Changed;
             // Run once by hand so that a controller already plugged in is found at construction.
             // Changed only fires on later list changes.
-            Devices_Changed(devLis, new DeviceEventArgs());
+            Devices_Changed(deviceList, new DeviceEventArgs());
         }
 
         #region 插拔设备触发
@@ -427,32 +427,32 @@ namespace LibCynotro
                 // U+F8F5 are removed before splitting on commas.
                 var text = Encoding.Default.GetString(dataBytes).Replace("\0", "").Replace("\uf8f5", "");
 
-                var arry = text.Split(',');
+                var infoArray = text.Split(',');
 
                 // Packet 0 fills six comma-separated fields. Packet 1 carries date and time, and
                 // only packet 1 raises ProductInfo.
                 if (packet == 0)
                 {
-                    if (arry.Length >= 6)
+                    if (infoArray.Length >= 6)
                     {
-                        this.Info.ChipCode = arry[0];
-                        this.Info.BootCode = arry[1];
-                        this.Info.ChipType = arry[2];
-                        this.Info.Company = arry[3];
-                        this.Info.Product = arry[4];
-                        this.Info.Version = arry[5];
+                        this.Info.ChipCode = infoArray[0];
+                        this.Info.BootCode = infoArray[1];
+                        this.Info.ChipType = infoArray[2];
+                        this.Info.Company = infoArray[3];
+                        this.Info.Product = infoArray[4];
+                        this.Info.Version = infoArray[5];
                     }
                 }
                 else if (packet == 1)
                 {
-                    if (arry.Length >= 2 && arry[1].Length >= 8)
+                    if (infoArray.Length >= 2 && infoArray[1].Length >= 8)
                     {
                         // Only the first 8 characters of the time field are used, in the form
                         // hh:mm:ss.
-                        string time = arry[1].Substring(0, 8);
+                        string time = infoArray[1].Substring(0, 8);
                         var arrys = time.Split(':');
 
-                        this.Info.Time = DateTime.Parse(arry[0] + " " + time);
+                        this.Info.Time = DateTime.Parse(infoArray[0] + " " + time);
                     }
 
                     action?.Invoke(new LedMessage(LedCmdType.ProductInfo));
@@ -499,7 +499,7 @@ namespace LibCynotro
         /// 设置LED屏幕亮度
         /// </summary>
         /// <param name="brightness"></param>
-        public void SetLedBtightness(Int32 brightness)
+        public void SetLedBrightness(Int32 brightness)
         {
             if(brightness >= 0 && brightness <= 100)
             {
@@ -742,12 +742,12 @@ namespace LibCynotro
             // and byte.Parse throws on non-numeric or out-of-range text.
             if (!string.IsNullOrEmpty(text) && text.Contains(":"))
             {
-                var arry = text.Split(':');
+                var parts = text.Split(':');
 
-                if (arry.Length >= 2)
+                if (parts.Length >= 2)
                 {
-                    hour = byte.Parse(arry[0]);
-                    minute = byte.Parse(arry[1]);
+                    hour = byte.Parse(parts[0]);
+                    minute = byte.Parse(parts[1]);
                 }
             }
         }
@@ -819,13 +819,13 @@ namespace LibCynotro
                     bootdata[dataLength] = (Byte)random.Next(minValue, maxValue);
                     bootdata[dataLength + 1] = (Byte)random.Next(minValue, maxValue);
 
-                    byte[] abc = new byte[2];
+                    byte[] pageBytes = new byte[2];
                     // Same big-endian page number as the frame. For example, page 258 becomes
                     // 0x01, 0x02.
-                    abc[0] = (byte)((page >> 8) & 0xFF);
-                    abc[1] = (byte)(page & 0xFF);
+                    pageBytes[0] = (byte)((page >> 8) & 0xFF);
+                    pageBytes[1] = (byte)(page & 0xFF);
 
-                    WriteDataBuffer(LedCmdType.LedUpgrade, dataLength + 2, bootdata, abc);
+                    WriteDataBuffer(LedCmdType.LedUpgrade, dataLength + 2, bootdata, pageBytes);
                 }
                 else if(page == this.binFile.BinArray.Count)
                 {
@@ -835,11 +835,11 @@ namespace LibCynotro
                     // for a reply.
                     byte[] data = new byte[0];
 
-                    byte[] abc = new byte[2];
-                    abc[0] = 0xFF;
-                    abc[1] = 0xFF;
+                    byte[] pageBytes = new byte[2];
+                    pageBytes[0] = 0xFF;
+                    pageBytes[1] = 0xFF;
 
-                    WriteDataBuffer(LedCmdType.LedUpgrade, 0, data, abc);
+                    WriteDataBuffer(LedCmdType.LedUpgrade, 0, data, pageBytes);
                     message.Type = LedCmdType.UpgradeSuccess;
                     action?.Invoke(message);
 

@@ -61,7 +61,7 @@ namespace LibCynotro
 
         public List<Port> Ports { get; private set; }
 
-        public List<int> LampEffic { get; private set; }
+        public List<int> LampEffects { get; private set; }
 
         public int LampBrightness { get; private set; }
 
@@ -92,7 +92,7 @@ namespace LibCynotro
             this.action = action;
 
             this.Ports = new List<Port>();
-            this.LampEffic = new List<int>();
+            this.LampEffects = new List<int>();
 
             Info = new FirmwareInfo(0);
             bootPage = 0;
@@ -239,9 +239,9 @@ namespace LibCynotro
                             if(stream != null)
                             {
                                 //获取报表描述
-                                ReportDescriptor plan = hidDevice.GetReportDescriptor();
+                                ReportDescriptor descriptor = hidDevice.GetReportDescriptor();
                                 //创建接收器
-                                var receiver = plan.CreateHidDeviceInputReceiver();
+                                var receiver = descriptor.CreateHidDeviceInputReceiver();
                                 receiver.Received += Hid_Received;
                                 receiver.Stopped += Hid_Stopped;
                                 //启动接收器，绑定流
@@ -604,10 +604,10 @@ namespace LibCynotro
                 this.LampSpeed = data[5 + totalLength - 1];
 
                 // Each reply replaces the effect list.
-                this.LampEffic.Clear();
+                this.LampEffects.Clear();
                 for (int i = 0; i < totalLength - 4; i++)
                 {
-                    this.LampEffic.Add((int)data[i + 6]);
+                    this.LampEffects.Add((int)data[i + 6]);
                 }
             }
         }
@@ -809,7 +809,7 @@ namespace LibCynotro
         /// </summary>
         private byte[] pointsToByteArray(List<PointF> points)
         {
-            byte[] arrary = new byte[10];
+            byte[] bytes = new byte[10];
             if (points != null)
             {
                 for (int i = 0; i < points.Count; i++)
@@ -817,13 +817,13 @@ namespace LibCynotro
                     if (i < 5)
                     {
                         PointF p = points[i];
-                        arrary[i * 2] = (byte)p.X;
-                        arrary[i * 2 + 1] = (byte)p.Y;
+                        bytes[i * 2] = (byte)p.X;
+                        bytes[i * 2 + 1] = (byte)p.Y;
                     }
 
                 }
             }
-            return arrary;
+            return bytes;
         }
 
         /// <summary>

@@ -58,12 +58,12 @@ namespace MelriVan
             // Print the message to standard output
             Console.WriteLine(logMessage);
 
-            var fleTimeStr = $"{DateTime.Now:yyyy_MM_dd_HH}";
+            var fileTimeStr = $"{DateTime.Now:yyyy_MM_dd_HH}";
 
             lock (lockObject)
             {
                 // 添加到文本文件
-                File.AppendAllText($"{DirectoryManager.LogPath}\\log_{fleTimeStr}.log", logMessage + "\n");
+                File.AppendAllText($"{DirectoryManager.LogPath}\\log_{fileTimeStr}.log", logMessage + "\n");
             }
         }
     }

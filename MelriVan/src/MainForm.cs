@@ -285,7 +285,7 @@ namespace MelriVan
             if (this.ledMaster == null || !this.ledMaster.IsConnected) return;
 
             this.ledMaster.SetLedData(led);
-            this.ledMaster.SetLedBtightness(led.brightness);
+            this.ledMaster.SetLedBrightness(led.brightness);
         }
 
         /// <summary>

@@ -48,9 +48,9 @@ namespace Cynotro.Tests
         [Fact]
         public void BrightnessOutsideZeroToHundredIsIgnored()
         {
-            this.master.SetLedBtightness(30);
-            this.master.SetLedBtightness(101);
-            this.master.SetLedBtightness(-1);
+            this.master.SetLedBrightness(30);
+            this.master.SetLedBrightness(101);
+            this.master.SetLedBrightness(-1);
             Assert.Equal(30, this.led.Brightness);
         }
 

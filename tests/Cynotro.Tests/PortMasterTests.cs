@@ -121,7 +121,7 @@ namespace Cynotro.Tests
             this.hub.Reply(0xBE, 0, reply);
 
             Wait.Until(() => this.messages.Count(m => m.Type == PortCmdType.LightMode) == 2);
-            Assert.Equal(new[] { 3, 5 }, this.master.LampEffic);
+            Assert.Equal(new[] { 3, 5 }, this.master.LampEffects);
             Assert.Equal((2, 80), (this.master.LampSpeed, this.master.LampBrightness));
         }
 
