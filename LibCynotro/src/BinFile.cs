@@ -81,8 +81,7 @@ namespace LibCynotro
             {
                 using (BinaryReader binaryReader = new BinaryReader(fileStream))
                 {
-                    int num = (int)fileStream.Length;
-                    byte[] binData = binaryReader.ReadBytes(num);
+                    byte[] binData = binaryReader.ReadBytes((int)fileStream.Length);
                     
                     // Header offsets depend on the image type. "led" images keep the same fields
                     // 0x10000 bytes further in.

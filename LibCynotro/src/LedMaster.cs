@@ -5,10 +5,7 @@ using HidSharp.Reports.Input;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Security.Policy;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
 using DeviceEventArgs = HidSharp.DeviceListChangedEventArgs;
@@ -374,10 +371,10 @@ namespace LibCynotro
             dataBytes[4] = 0x00;
             // A length of 15 covers bytes 6 to 20: CPU temperature, GPU temperature, one zero
             // byte, then the 12 time values.
-            dataBytes[5] = Convert.ToByte(15);
+            dataBytes[5] = 15;
             dataBytes[6] = (byte)CpuTemp;
             dataBytes[7] = (byte)GpuTemp;
-            dataBytes[8] = (byte)0x00;
+            dataBytes[8] = 0x00;
             // These stay 255 until SetHandshakeData supplies an array of at least 12 values.
             dataBytes[9] = (byte)TimeZone[0];
             dataBytes[10] = (byte)TimeZone[1];
@@ -417,7 +414,7 @@ namespace LibCynotro
                 // The packet number is big-endian in bytes 3 and 4. Byte 5 gives the text length,
                 // and the copy throws if 6 plus that length runs past the report.
                 int packet = ((data[4] & 0xFF) | ((data[3] & 0xFF) << 8));
-                int length = (int)data[5];
+                int length = data[5];
 
                 if (length < 0) return;
                 byte[] dataBytes = new byte[length];
@@ -450,8 +447,6 @@ namespace LibCynotro
                         // Only the first 8 characters of the time field are used, in the form
                         // hh:mm:ss.
                         string time = infoArray[1].Substring(0, 8);
-                        var arrys = time.Split(':');
-
                         this.Info.Time = DateTime.Parse(infoArray[0] + " " + time);
                     }
 
@@ -538,8 +533,6 @@ namespace LibCynotro
         private async Task SetLedText(PhLed led)
         {
             if (led == null) return;
-
-            Int32 layindex = led.layoutIndex;
 
             foreach (var item in led.leds)
             {
@@ -652,7 +645,7 @@ namespace LibCynotro
                         {
                             if (item.widgetMode == 0)
                             {
-                                dataBytes[2] = (byte)0x01;
+                                dataBytes[2] = 0x01;
                                 dataBytes[3] = (byte)item.mode;
                                 dataBytes[4] = (byte)item.position;
                                 dataBytes[5] = (byte)item.speed;
@@ -672,8 +665,8 @@ namespace LibCynotro
                             }
                             else
                             {
-                                dataBytes[2] = (byte)0x02;
-                                dataBytes[3] = (byte)0x00;
+                                dataBytes[2] = 0x02;
+                                dataBytes[3] = 0x00;
                                 dataBytes[4] = (byte)item.position;
                                 dataBytes[5] = (byte)item.speed;
 
@@ -851,7 +844,7 @@ namespace LibCynotro
 
                 // For example, page 5 of 20 gives 25. Progress reported here stays below 100,
                 // because only pages before the end reach this line.
-                Int32 progress = (int)(((float)page * 1 / this.binFile.BinArray.Count) * 100);
+                Int32 progress = (int)((float)page / this.binFile.BinArray.Count * 100);
 
                 if(progress < 0)
                 {

@@ -342,7 +342,7 @@ namespace LibCynotro
         void WriteDataBuffer(int type, int length, byte[] data)
         {
             byte[] buffer = new byte[MaxOutputReportLength];
-            buffer[0] = (byte)0x01;
+            buffer[0] = 0x01;
             buffer[1] = (byte)type;
             buffer[2] = 0x00;
             buffer[3] = 0x00;
@@ -362,7 +362,7 @@ namespace LibCynotro
         void WriteDataBuffer(PortCmdType type, int length, byte[] data, byte[] page)
         {
             byte[] buffer = new byte[MaxOutputReportLength];
-            buffer[0] = (byte)0x01;
+            buffer[0] = 0x01;
             buffer[1] = (byte)type;
             buffer[2] = 0x00;
             buffer[3] = page[0];
@@ -480,7 +480,7 @@ namespace LibCynotro
             if (MaxOutputReportLength >= 64)
             {
                 byte[] buffer = new byte[MaxOutputReportLength];
-                buffer[0] = (byte)0x01;
+                buffer[0] = 0x01;
 
 
                 if (hidDevice?.ProductID == 0x7377)
@@ -534,8 +534,8 @@ namespace LibCynotro
                     byte byte6 = data[a * 4 + 6];
                     int pwmState = (byte6 & 0x40) >> 6; //PWM状态
                     int portNumber = byte6 & 0x0F;  //端口号
-                    int speed = ((int)data[a * 4 + 7]) << 8 | data[a * 4 + 8];   //转速
-                    int pwm = (int)data[a * 4 + 9]; //PWM值
+                    int speed = data[a * 4 + 7] << 8 | data[a * 4 + 8];   //转速
+                    int pwm = data[a * 4 + 9]; //PWM值
 
                     // HasFan is always true here. PortsChanged is raised for a new port number, or
                     // when HasFan had been set false elsewhere.
@@ -607,7 +607,7 @@ namespace LibCynotro
                 this.LampEffects.Clear();
                 for (int i = 0; i < totalLength - 4; i++)
                 {
-                    this.LampEffects.Add((int)data[i + 6]);
+                    this.LampEffects.Add(data[i + 6]);
                 }
             }
         }
@@ -623,7 +623,7 @@ namespace LibCynotro
             if (MaxOutputReportLength >= 64)
             {
                 byte[] buffer = new byte[MaxOutputReportLength];
-                buffer[0] = (byte)0x01;
+                buffer[0] = 0x01;
 
                 if (hidDevice?.ProductID == 0x7377)
                 {
@@ -647,7 +647,7 @@ namespace LibCynotro
             if (MaxOutputReportLength >= 64)
             {
                 byte[] buffer = new byte[MaxOutputReportLength];
-                buffer[0] = (byte)0x01;
+                buffer[0] = 0x01;
 
                 if (hidDevice?.ProductID == 0x7377)
                 {
@@ -692,20 +692,20 @@ namespace LibCynotro
             {
                 
                 //包名
-                int type = ((((int)data[3]) << 8) & 0xFF00) | ((int)data[4]);
+                int type = ((data[3] << 8) & 0xFF00) | data[4];
                 //数据大小
-                int length = (int)data[5];
+                int length = data[5];
                 if (length < 0)
                 {
                     return;
                 }
 
                 //数据内容
-                byte[] content = new byte[(int)length];
+                byte[] content = new byte[length];
                 Array.Copy(data, 6, content, 0, length);
                 // Encoding.Default is the system ANSI code page on .NET Framework. NULs and U+F8F5
                 // are stripped before splitting on commas.
-                string str_value = ((string)Encoding.Default.GetString(content)).Replace("\0", "").Replace("\uF8F5", "");
+                string str_value = Encoding.Default.GetString(content).Replace("\0", "").Replace("\uF8F5", "");
                 string[] infoArray = str_value.Split(',');
 
                 if (type == 0)
@@ -737,10 +737,10 @@ namespace LibCynotro
         {
             if (data.Length > 0)
             {
-                int length = ((int)data[5]);
-                byte[] content = new byte[(int)length];
+                int length = data[5];
+                byte[] content = new byte[length];
                 Array.Copy(data, 6, content, 0, length);
-                this.SN = ((string)Encoding.Default.GetString(content));
+                this.SN = Encoding.Default.GetString(content);
                 this.SN = this.SN.Replace("\0", "");
 
                 Console.WriteLine("SN号：" + this.SN);
@@ -756,7 +756,7 @@ namespace LibCynotro
         {
             // Bit 7 marks mainboard PWM, and the low bits are the port number. Example: mainboard
             // PWM on port 2 gives 0x82.
-            int type = (int)(port.IsMainboardPWM ? 1 : 0) << 7;
+            int type = (port.IsMainboardPWM ? 1 : 0) << 7;
             type = type + port.PortNumber;
 
             int length = 2;
@@ -836,9 +836,9 @@ namespace LibCynotro
         {
             // Bit 7 is power, bit 6 is same-as-port-0, bit 5 is symmetry, and the low bits are the
             // port. Example: power on, symmetry on, port 1 gives 0xA1.
-            int type = ((int)light.Power) << 7;
+            int type = light.Power << 7;
             type += (sameAsPort0 ? 1 : 0) << 6;
-            type += ((int)light.Symmetry) << 5;
+            type += light.Symmetry << 5;
             type += portNumber;
 
             // Colors start at offset 6 with 4 bytes each in B,R,G,0 order. 38 bytes hold 8 colors
@@ -985,7 +985,7 @@ namespace LibCynotro
             // Progress is taken before this page is acknowledged and truncated. Example: page 3 of
             // 8 gives 37. A FanUpgrade message never reports 100, because the final step raises
             // UpgradeSuccess instead.
-            int progress = (int)(((float)(page * 1.0) / (binFile.BinArray.Count)) * 100f);
+            int progress = (int)((float)page / binFile.BinArray.Count * 100f);
             if (progress < 0)
             {
                 progress = 0;

@@ -138,7 +138,7 @@ public class FtpManager
                             {
                                 targetStream.Write(buffer, 0, bytesRead);
                                 totalBytesRead += bytesRead;
-                                float progress = (float)totalBytesRead / (float)totalLength * 100;
+                                float progress = (float)totalBytesRead / totalLength * 100;
                                 info.State = "progress";
                                 info.Progress = progress;
                                 if (callback != null)

@@ -29,42 +29,24 @@ public class PhPort
         SilentPoints = new List<PointF>();
         PerformancePoints = new List<PointF>();
         phLight = new PhLight();
-        
-        PointF pointF1 = new PointF(0, 20);
-        PointF pointF2 = new PointF(50, 40);
-        PointF pointF3 = new PointF(70, 60);
-        PointF pointF4 = new PointF(80, 100);
-        PointF pointF5 = new PointF(100, 100);
 
-        Points.Add(pointF1);
-        Points.Add(pointF2);
-        Points.Add(pointF3);
-        Points.Add(pointF4);
-        Points.Add(pointF5);
+        Points.Add(new PointF(0, 20));
+        Points.Add(new PointF(50, 40));
+        Points.Add(new PointF(70, 60));
+        Points.Add(new PointF(80, 100));
+        Points.Add(new PointF(100, 100));
 
-        PointF pointF6 = new PointF(0, 40);
-        PointF pointF7 = new PointF(50, 40);
-        PointF pointF8 = new PointF(70, 60);
-        PointF pointF9 = new PointF(80, 100);
-        PointF pointF10 = new PointF(100, 100);
+        SilentPoints.Add(new PointF(0, 40));
+        SilentPoints.Add(new PointF(50, 40));
+        SilentPoints.Add(new PointF(70, 60));
+        SilentPoints.Add(new PointF(80, 100));
+        SilentPoints.Add(new PointF(100, 100));
 
-        SilentPoints.Add(pointF6);
-        SilentPoints.Add(pointF7);
-        SilentPoints.Add(pointF8);
-        SilentPoints.Add(pointF9);
-        SilentPoints.Add(pointF10);
-        
-        PointF pointF11 = new PointF(0, 60);
-        PointF pointF12 = new PointF(50, 60);
-        PointF pointF13 = new PointF(70, 80);
-        PointF pointF14 = new PointF(80, 100);
-        PointF pointF15 = new PointF(100, 100);
-
-        PerformancePoints.Add(pointF11);
-        PerformancePoints.Add(pointF12);
-        PerformancePoints.Add(pointF13);
-        PerformancePoints.Add(pointF14);
-        PerformancePoints.Add(pointF15);
+        PerformancePoints.Add(new PointF(0, 60));
+        PerformancePoints.Add(new PointF(50, 60));
+        PerformancePoints.Add(new PointF(70, 80));
+        PerformancePoints.Add(new PointF(80, 100));
+        PerformancePoints.Add(new PointF(100, 100));
     }
 
     public void StartTimer()                // 定时自动恢复，开始
@@ -75,7 +57,7 @@ public class PhPort
         timer = new System.Timers.Timer();
         timer.Interval = 3000;
         timer.Elapsed += this.Timer_Elapsed;
-        timer?.Start();
+        timer.Start();
         IsTimeTicking = true;
     }
     public void StopTimer()
@@ -83,8 +65,8 @@ public class PhPort
         IsTimeTicking = false;
         if (timer != null)
         {
-            timer?.Stop();
-            timer?.Dispose();
+            timer.Stop();
+            timer.Dispose();
             timer = null;
         }
     }
