@@ -322,13 +322,13 @@ namespace LibCynotro
                 {
                     case 0x15:
                         break;
-                    case 0x0d:
+                    case (byte)LedCmdType.ProductInfo:
                         deviceInfo(buffer);
                         break;
-                    case 0x0b:
+                    case (byte)LedCmdType.LedUpgradeStart:
                         deviceBootOpenSuccess(buffer);
                         break;
-                    case 0x0c:
+                    case (byte)LedCmdType.LedUpgrade:
                         deviceBootWriteSuccess(buffer);
                         break;
                     default:
@@ -365,7 +365,7 @@ namespace LibCynotro
             byte[] dataBytes = new byte[MaxOutputReportLength];
 
             dataBytes[0] = 0x01;
-            dataBytes[1] = (byte)0x01;
+            dataBytes[1] = (byte)LedCmdType.Handshake;
             dataBytes[2] = 0x00;
             dataBytes[3] = 0x00;
             dataBytes[4] = 0x00;
@@ -402,7 +402,7 @@ namespace LibCynotro
             byte[] dataBytes = new byte[MaxOutputReportLength];
 
             dataBytes[0] = 0x01;
-            dataBytes[1] = 0x0d;
+            dataBytes[1] = (byte)LedCmdType.ProductInfo;
 
             Write(dataBytes);
         }
@@ -501,7 +501,7 @@ namespace LibCynotro
                 byte[] dataBytes = new byte[MaxOutputReportLength];
 
                 dataBytes[0] = 0x01;
-                dataBytes[1] = 0x04;
+                dataBytes[1] = (byte)LedCmdType.LedBrightness;
                 dataBytes[2] = 0x00;
                 dataBytes[3] = 0x00;
                 dataBytes[4] = 0x00;
@@ -559,7 +559,7 @@ namespace LibCynotro
                 byte[] dataBytes = new byte[MaxOutputReportLength];
 
                 dataBytes[0] = 0x01;
-                dataBytes[1] = 0x02;
+                dataBytes[1] = (byte)LedCmdType.LedText;
                 dataBytes[2] = 0x00;
                 dataBytes[3] = 0x00;
                 dataBytes[4] = 0x00;
@@ -708,7 +708,7 @@ namespace LibCynotro
                 byte[] dataBytes = new byte[MaxOutputReportLength];
 
                 dataBytes[0] = 0x01;
-                dataBytes[1] = 0x03;
+                dataBytes[1] = (byte)LedCmdType.LedInfo;
 
                 dataBytes[2] = (byte)package;
                 // The index is written big-endian, but since it is limited to 0 to 5, the high
@@ -761,7 +761,7 @@ namespace LibCynotro
 
             byte[] data = new byte[0];
 
-            WriteDataBuffer(0x0b, 0x00, data);
+            WriteDataBuffer((int)LedCmdType.LedUpgradeStart, 0x00, data);
         }
 
         private void deviceBootOpenSuccess(byte[] data)

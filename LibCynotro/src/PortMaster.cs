@@ -392,40 +392,40 @@ namespace LibCynotro
                 {
                     switch (buffer[1])
                     {
-                        case 0xBC:
-                        case 0xCC:
+                        case (byte)OldPortCmdType.Handshake:
+                        case (byte)PortCmdType.Handshake:
                             //心跳
                             initData(buffer);
                             action?.Invoke(new PortMessage(PortCmdType.Handshake));
                             break;
 
-                        case 0xAE:
-                        case 0xBE:
+                        case (byte)PortCmdType.LightMode:
+                        case (byte)OldPortCmdType.LightMode:
                             //设备灯效模式
                             lightMode(buffer);
                             action?.Invoke(new PortMessage(PortCmdType.LightMode));
                             break;
 
-                        case 0x9D:
-                        case 0xAD:
+                        case (byte)PortCmdType.ProductInfo:
+                        case (byte)OldPortCmdType.ProductInfo:
                             //设备信息
                             deviceInfo(buffer);
                             action?.Invoke(new PortMessage(PortCmdType.ProductInfo));
                             break;
 
-                        case 0x05:
-                        case 0x15:
+                        case (byte)PortCmdType.SnGet:
+                        case (byte)OldPortCmdType.SnGet:
                             //获取设备SN
                             deviceSN(buffer);
                             action?.Invoke(new PortMessage(PortCmdType.SnGet));
                             break;
 
-                        case 0x0B:
+                        case (byte)PortCmdType.FanUpgradeStart:
                             //Boot返回 开启写入成功
                             deviceBootOpenSuccess(buffer);
                             break;
 
-                        case 0x0C:
+                        case (byte)PortCmdType.FanUpgrade:
                             //Boot返回 写入成功
                             deviceBootWriteSuccess(buffer);
                             break;
@@ -485,11 +485,11 @@ namespace LibCynotro
 
                 if (hidDevice?.ProductID == 0x7377)
                 {
-                    buffer[1] = (byte)0xBC;
+                    buffer[1] = (byte)OldPortCmdType.Handshake;
                 }
                 else
                 {
-                    buffer[1] = (byte)0xCC;
+                    buffer[1] = (byte)PortCmdType.Handshake;
                 }
 
                 // Payload is two bytes: CPU then GPU temperature, each 0..100 as kept by
@@ -627,12 +627,12 @@ namespace LibCynotro
 
                 if (hidDevice?.ProductID == 0x7377)
                 {
-                    buffer[1] = (byte)0xAD;//特殊包
+                    buffer[1] = (byte)OldPortCmdType.ProductInfo;//特殊包
 
                 }
                 else
                 {
-                    buffer[1] = (byte)0x9D;//特殊包
+                    buffer[1] = (byte)PortCmdType.ProductInfo;//特殊包
                 }
 
                 Write(buffer);
@@ -651,12 +651,12 @@ namespace LibCynotro
 
                 if (hidDevice?.ProductID == 0x7377)
                 {
-                    buffer[1] = (byte)0x15;//特殊包
+                    buffer[1] = (byte)OldPortCmdType.SnGet;//特殊包
 
                 }
                 else
                 {
-                    buffer[1] = (byte)0x05;//特殊包
+                    buffer[1] = (byte)PortCmdType.SnGet;//特殊包
                 }
 
 
@@ -676,11 +676,11 @@ namespace LibCynotro
             {
                 if (hidDevice?.ProductID == 0x7377)
                 {
-                    WriteDataBuffer(0x51, count, data);
+                    WriteDataBuffer((int)OldPortCmdType.SnSet, count, data);
                 }
                 else
                 {
-                    WriteDataBuffer(0x41, count, data);
+                    WriteDataBuffer((int)PortCmdType.SnSet, count, data);
                 }
             }
 
@@ -766,11 +766,11 @@ namespace LibCynotro
 
             if (hidDevice?.ProductID == 0x7377)
             {
-                WriteDataBuffer(0x80, length, data);
+                WriteDataBuffer((int)OldPortCmdType.PortData, length, data);
             }
                 else
             {
-                WriteDataBuffer(0x81, length, data);
+                WriteDataBuffer((int)PortCmdType.PortData, length, data);
             }
             
 
@@ -794,11 +794,11 @@ namespace LibCynotro
 
             if (hidDevice?.ProductID == 0x7377)
             {
-                WriteDataBuffer(0x80, 12, data);
+                WriteDataBuffer((int)OldPortCmdType.PortData, 12, data);
             }
             else
             {
-                WriteDataBuffer(0x81, 12, data);
+                WriteDataBuffer((int)PortCmdType.PortData, 12, data);
             }
 
         }
@@ -861,11 +861,11 @@ namespace LibCynotro
 
             if (hidDevice?.ProductID == 0x7377)
             {
-                WriteDataBuffer(0x75, length, data);
+                WriteDataBuffer((int)OldPortCmdType.FanConfig, length, data);
             }
             else
             {
-                WriteDataBuffer(0x65, length, data);
+                WriteDataBuffer((int)PortCmdType.FanConfig, length, data);
             }
         }
 
@@ -890,12 +890,12 @@ namespace LibCynotro
             if (hidDevice?.ProductID == 0x7377)
             {
                 //开启Boot写入 0x0B
-                WriteDataBuffer((int)0x0B, 0, data);
+                WriteDataBuffer((int)PortCmdType.FanUpgradeStart, 0, data);
             }
             else
             {
                 //开启Boot写入 0x0B
-                WriteDataBuffer((int)0x0B, 0, data);
+                WriteDataBuffer((int)PortCmdType.FanUpgradeStart, 0, data);
             }
         }
 
