@@ -890,7 +890,7 @@ namespace LibCynotro
             if (hidDevice?.ProductID == 0x7377)
             {
                 //开启Boot写入 0x0B
-                WriteDataBuffer((int)PortCmdType.FanUpgradeStart, 0, data);
+                WriteDataBuffer((int)OldPortCmdType.FanUpgradeStart, 0, data);
             }
             else
             {
